@@ -1908,10 +1908,10 @@ namespace plugins
             {
                 if (System.IO.Directory.Exists("lotes"))
                 {
-                    if (System.IO.File.Exists("lotes" + "\\" + chave))
+                    if (System.IO.File.Exists(System.IO.Path.Combine("lotes", chave)))
                     {
                         XmlDocument d = new System.Xml.XmlDocument();
-                        d.Load("lotes" + "\\" + chave);
+                        d.Load(System.IO.Path.Combine("lotes", chave));
 
                         Fretorno = d.OuterXml;
                     }
