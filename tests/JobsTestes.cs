@@ -83,15 +83,28 @@ namespace tests
             Assert.Equal("E10", Valor(Executa("ConsultarNfseRps", Requisicao("consultarrps.xml", "Serie", "Z"), ambiente.Url), "Codigo"));
         }
 
-        [Fact]
-        public void ConsultarNfse_devolve_a_lista_de_nfse_da_faixa()
+        [Theory]
+        [InlineData(MONTES_CLAROS, "3143302")]
+        public void ConsultarNfse_devolve_a_lista_de_nfse_da_faixa(string cnpj, string municipio)
         {
-            EnviaLote("h", MONTES_CLAROS, "3143302");
+            EnviaLote("h", cnpj, municipio);
 
-            string resposta = Executa("ConsultarNfse", "consultarfaixa.xml", ambiente.Url);
+            string resposta = Executa("ConsultarNfse", Requisicao("consultarfaixa.xml", "Cnpj", cnpj, "NumeroNfseFinal", "202699999999999"), ambiente.Url);
 
             Assert.Equal("ListaNfse", XDocument.Parse(resposta).Root.Elements().First().Name.LocalName);
-            Assert.True(File.Exists(Path.Combine("xmlprefeitura", MONTES_CLAROS, Valor(resposta, "Numero") + "_consulta.xml")));
+            Assert.True(File.Exists(Path.Combine("xmlprefeitura", cnpj, Valor(resposta, "Numero") + "_consulta.xml")));
+        }
+
+        [Fact]
+        public void Consulta_sem_nfse_depois_de_uma_com_nfse_nao_grava_sobre_o_xml_dela()
+        {
+            EnviaLote("h", MONTES_CLAROS, "3143302");
+            string numero = Valor(Executa("ConsultarNfseRps", "consultarrps.xml", ambiente.Url), "Numero");
+            string guardado = XmlPrefeitura(MONTES_CLAROS, numero + "_consulta.xml");
+
+            Executa("ConsultarNfseRps", Requisicao("consultarrps.xml", "Serie", "Z"), ambiente.Url);
+
+            Assert.Equal(guardado, XmlPrefeitura(MONTES_CLAROS, numero + "_consulta.xml"));
         }
 
         [Fact]
@@ -103,11 +116,12 @@ namespace tests
             string pedido = Requisicao("cancelar.xml", "Numero", numero);
 
             string resposta = Executa("CancelarNfse", pedido, ambiente.Url);
+            string denovo = Executa("CancelarNfse", pedido, ambiente.Url);
 
             Assert.Equal(numero, Valor(resposta, "Numero"));
             Assert.Equal("1", Valor(resposta, "CodigoCancelamento"));
             Assert.Equal(Valor(XmlPrefeitura(MONTES_CLAROS, numero + "_cancelamento.xml"), "DataHora"), Valor(resposta, "DataHora"));
-            Assert.Equal("E79", Valor(Executa("CancelarNfse", pedido, ambiente.Url), "Codigo"));
+            Assert.Equal("E79", Valor(denovo, "Codigo"));
         }
     }
 }

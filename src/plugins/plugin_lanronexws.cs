@@ -337,9 +337,10 @@ namespace plugins
                 gsXmlPrefeitura = pref_retorno;
             }
 
+            gsNumeroNota = "";
             resposta = ConverteConsultarLoteRpsRespostaOrig(gsXmlPrefeitura, envio);
-            // gsNumeroNota is set only when MontaCompNfse runs. Otherwise it keeps the value from
-            // an earlier call, and this reply is stored under that older number.
+            // gsNumeroNota is set only when MontaCompNfse runs, so a reply without an invoice is
+            // not stored.
             if (gsNumeroNota != "")
             {
                 GravaXmlPrefeitura.GravaXmlPrefeituraConsulta(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item, gsNumeroNota, gsXmlPrefeitura);
@@ -413,12 +414,11 @@ namespace plugins
                 gsXmlPrefeitura = pref_retorno;
             }
 
+            gsNumeroNota = "";
             resposta = ConverteConsultarNfseRpsRespostaOrig(gsXmlPrefeitura, envio);
             Log.WriteLine("RESPOSTA convertida\r\n" + resposta);
 
 
-            // gsNumeroNota is static and is not cleared before conversion. A reply without invoice
-            // data can therefore store this XML under the number from an earlier call.
             if (gsNumeroNota != "")
             {
                 GravaXmlPrefeitura.GravaXmlPrefeituraConsulta(envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item, gsNumeroNota, gsXmlPrefeitura);
@@ -491,6 +491,7 @@ namespace plugins
                 gsXmlPrefeitura = pref_retorno;
             }
 
+            gsNumeroNota = "";
             resposta = ConverteConsultarNfseFaixaRespostaOrig(gsXmlPrefeitura, envio);
             Log.WriteLine("RESPOSTA convertida\r\n" + resposta);
 
@@ -573,11 +574,12 @@ namespace plugins
                 gsXmlPrefeitura = pref_retorno;
             }
             
+            gsNumeroNota = "";
             resposta = ConverteCancelarNfseRespostaOrig(gsXmlPrefeitura, envio);
             Log.WriteLine("RESPOSTA convertida\r\n" + resposta);
 
-            // The municipal reply is stored only when MontaRetCancelamento set a number. Replies
-            // made only of messages leave the previous value in place.
+            // The municipal reply is stored only when MontaRetCancelamento set a number, so replies
+            // made only of messages are not stored.
             if (gsNumeroNota != "")
             {
                 GravaXmlPrefeitura.GravaXmlPrefeituraCancelamento(envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item, gsNumeroNota, gsXmlPrefeitura);
@@ -585,7 +587,8 @@ namespace plugins
 
         }
         /// <summary>
-        /// Static: shared by all plugin instances and threads, and never reset between calls.
+        /// Static: shared by all plugin instances and threads; each query and cancellation clears it
+        /// before converting its reply.
         /// </summary>
         private static string gsNumeroNota = "";
         private String ConsultarSituacaoLoteRps(BeltaroConsultarLoteRpsEnvio envio, string url, X509Certificate2 certificado)
@@ -1631,9 +1634,8 @@ namespace plugins
             else
                 numeroNfse = listaNumero[0].InnerText;
 
-            // Static and shared across instances. The query and cancel methods read it after
-            // conversion to decide whether to store the municipal XML, so it keeps the last number
-            // set by any call until it is overwritten.
+            // Static and shared across instances. The query and cancel methods clear it before
+            // conversion and read it after to decide whether to store the municipal XML.
             gsNumeroNota = numeroNfse;
             // IncentivoFiscal is always sent as "2", whatever the municipal reply contains.
             string IncentivoFiscalNFSE = "2";
