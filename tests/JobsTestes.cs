@@ -85,6 +85,7 @@ namespace tests
 
         [Theory]
         [InlineData(MONTES_CLAROS, "3143302")]
+        [InlineData(VICOSA, "3171303")]
         public void ConsultarNfse_devolve_a_lista_de_nfse_da_faixa(string cnpj, string municipio)
         {
             EnviaLote("h", cnpj, municipio);

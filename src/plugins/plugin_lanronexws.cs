@@ -461,10 +461,8 @@ namespace plugins
 
                 string pref_retorno;
                 pref_retorno = "";
-                // For Vicosa the range query is sent through ConsultarNfsePorRps, not
-                // ConsultarNfseFaixa.
                 if ((codigoMunicipio != null) && (codigoMunicipio == VICOSA.ToString()))
-                    pref_retorno = wservice_vicosa.ConsultarNfsePorRps(CABECALHO, xml);
+                    pref_retorno = wservice_vicosa.ConsultarNfseFaixa(CABECALHO, xml);
                 else
                     pref_retorno = wservice.ConsultarNfseFaixa(CABECALHO, xml);
                 Log.WriteLine("RESPOSTA\r\n" + pref_retorno);
@@ -484,7 +482,7 @@ namespace plugins
                 string pref_retorno;
                 pref_retorno = "";
                 if ((codigoMunicipio != null) && (codigoMunicipio == VICOSA.ToString()))
-                    pref_retorno = wservice_vicosa.ConsultarNfsePorRps(CABECALHO, xml);
+                    pref_retorno = wservice_vicosa.ConsultarNfseFaixa(CABECALHO, xml);
                 else
                     pref_retorno = wservice.ConsultarNfseFaixa(CABECALHO, xml);
                 Log.WriteLine("RESPOSTA\r\n" + pref_retorno);
