@@ -1006,6 +1006,7 @@ namespace plugins
             if (orig.Item.GetType() == typeof(nfse_lanronexws.ListaMensagemRetorno))
             {
                 dest.Item = new nfsetipos.ListaMensagemRetorno();
+                ConverteListaMensagemRetorno(psXml, (nfsetipos.ListaMensagemRetorno)dest.Item);
             }
 
             if (orig.Item.GetType() == typeof(nfse_lanronexws.ListaMensagemRetornoLote))
@@ -1050,6 +1051,15 @@ namespace plugins
         public nfsetipos.ConsultarNfseRpsResposta ConverteConsultarNfseRpsResposta(nfse_lanronexws.ConsultarNfseRpsResposta orig, string psXml)
         {
             nfsetipos.ConsultarNfseRpsResposta dest = new nfsetipos.ConsultarNfseRpsResposta();
+            if (orig.Item.GetType() == typeof(nfse_lanronexws.ListaMensagemRetorno))
+            {
+                dest.Item = new nfsetipos.ListaMensagemRetorno();
+                ConverteListaMensagemRetorno(psXml, (nfsetipos.ListaMensagemRetorno)dest.Item);
+            }
+            else if (orig.Item.GetType() == typeof(nfse_lanronexws.tcCompNfse))
+            {
+                dest.Item = ConverteCompNfse((nfse_lanronexws.tcCompNfse)orig.Item);
+            }
             return (dest);
         }
         #endregion
@@ -1184,6 +1194,33 @@ namespace plugins
 
         private void ConverteListaMensagemRetorno(string psXml, nfsetipos.ListaMensagemRetorno dest)
         {
+            XmlDocument x = new XmlDocument();
+            x.XmlResolver = null;
+            x.LoadXml(psXml);
+            XmlNodeList lnos = x.GetElementsByTagName("MensagemRetorno", "*");
+            dest.MensagemRetorno = new nfsetipos.tcMensagemRetorno[lnos.Count];
+            for (int i = 0; i < lnos.Count; i++)
+            {
+                dest.MensagemRetorno[i] = new nfsetipos.tcMensagemRetorno();
+                dest.MensagemRetorno[i].Codigo = lnos[i]["Codigo"].InnerText;
+                dest.MensagemRetorno[i].Mensagem = lnos[i]["Mensagem"].InnerText;
+                // Correcao is optional in a MensagemRetorno.
+                if (lnos[i]["Correcao"] != null)
+                    dest.MensagemRetorno[i].Correcao = lnos[i]["Correcao"].InnerText;
+            }
+        }
+
+        /// <summary>
+        /// Converts one municipal CompNfse, versao fixed at "2.00" as in the list conversions.
+        /// </summary>
+        private nfsetipos.tcCompNfse ConverteCompNfse(nfse_lanronexws.tcCompNfse orig)
+        {
+            nfsetipos.tcCompNfse dest = new nfsetipos.tcCompNfse();
+            dest.Nfse = new nfsetipos.tcNfse();
+            dest.Nfse.versao = "2.00";
+            dest.Nfse.InfNfse = new nfsetipos.tcInfNfse();
+            ConverteNfse(orig.Nfse.InfNfse, dest.Nfse.InfNfse);
+            return (dest);
         }
         private void ConverteListaMensagemRetornoLote(nfse_lanronexws.ListaMensagemRetornoLote orig, nfsetipos.ListaMensagemRetornoLote dest)
         {
@@ -1881,9 +1918,40 @@ namespace plugins
             return (retorno);
         }
 
+        /// <summary>
+        /// Converts the reply to a synchronous lot as a lot query reply: Situacao 4 with the first
+        /// invoice, as ConverteConsultarLoteRpsResposta does, or Situacao 3 with the messages.
+        /// </summary>
         public nfsetipos.ConsultarLoteRpsResposta ConverteEnviarLoteRpsSincronoRespostaOrig(nfse_lanronexws.EnviarLoteRpsSincronoResposta orig, string cnpj)
         {
             nfsetipos.ConsultarLoteRpsResposta dest = new nfsetipos.ConsultarLoteRpsResposta();
+            dest.Situacao = 3;
+            if (orig.Item.GetType() == typeof(nfse_lanronexws.ConsultarLoteRpsRespostaListaNfse))
+            {
+                dest.Situacao = 4;
+                nfsetipos.ConsultarLoteRpsRespostaListaNfse lista = new nfsetipos.ConsultarLoteRpsRespostaListaNfse();
+                lista.CompNfse = new nfsetipos.tcCompNfse[] { ConverteCompNfse(((nfse_lanronexws.ConsultarLoteRpsRespostaListaNfse)orig.Item).CompNfse[0]) };
+                dest.Item = lista;
+            }
+            else if (orig.Item.GetType() == typeof(nfse_lanronexws.ListaMensagemRetornoLote))
+            {
+                dest.Item = new nfsetipos.ListaMensagemRetornoLote();
+                ConverteListaMensagemRetornoLote((nfse_lanronexws.ListaMensagemRetornoLote)orig.Item, (nfsetipos.ListaMensagemRetornoLote)dest.Item);
+            }
+            else if (orig.Item.GetType() == typeof(nfse_lanronexws.ListaMensagemRetorno))
+            {
+                nfse_lanronexws.tcMensagemRetorno[] mensagens = ((nfse_lanronexws.ListaMensagemRetorno)orig.Item).MensagemRetorno;
+                nfsetipos.ListaMensagemRetorno lista = new nfsetipos.ListaMensagemRetorno();
+                lista.MensagemRetorno = new nfsetipos.tcMensagemRetorno[mensagens.Length];
+                for (int i = 0; i < mensagens.Length; i++)
+                {
+                    lista.MensagemRetorno[i] = new nfsetipos.tcMensagemRetorno();
+                    lista.MensagemRetorno[i].Codigo = mensagens[i].Codigo;
+                    lista.MensagemRetorno[i].Mensagem = mensagens[i].Mensagem;
+                    lista.MensagemRetorno[i].Correcao = mensagens[i].Correcao;
+                }
+                dest.Item = lista;
+            }
             return (dest);
         }
         /// <summary>
