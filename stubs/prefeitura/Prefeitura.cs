@@ -98,7 +98,7 @@ namespace prefeitura
             catch (Exception e)
             {
                 contexto.Response.StatusCode = 500;
-                envelope = new XElement(Soap + "Envelope", new XElement(Soap + "Body", new XElement(Soap + "Fault",
+                envelope = new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", Soap), new XElement(Soap + "Body", new XElement(Soap + "Fault",
                     new XElement("faultcode", "soap:Client"), new XElement("faultstring", e.Message)))).ToString();
             }
             byte[] corpo = Encoding.UTF8.GetBytes(envelope);
