@@ -24,10 +24,10 @@ namespace tests
         public void MunicipioIncidencia_vai_so_para_ExigibilidadeISS_1_6_e_7()
         {
             BeltaroEnviarLoteRpsEnvio envio = Le<BeltaroEnviarLoteRpsEnvio>("lote.xml");
+            envio.ComplementoServicos = new[] { new ComplementoServico { Servico = new tcDadosServico() } };
             for (sbyte exigibilidade = 1; exigibilidade <= 7; exigibilidade++)
             {
                 envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.ExigibilidadeISS = exigibilidade;
-                envio.ComplementoServicos = new[] { new ComplementoServico { Servico = new tcDadosServico() } };
                 bool incide = exigibilidade == 1 || exigibilidade == 6 || exigibilidade == 7;
                 foreach (nfse_lanronexws.tcDadosServico servico in Servicos(envio))
                 {
