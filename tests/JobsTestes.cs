@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
@@ -106,6 +107,29 @@ namespace tests
             Executa("ConsultarNfseRps", Requisicao("consultarrps.xml", "Serie", "Z"), ambiente.Url);
 
             Assert.Equal(guardado, XmlPrefeitura(MONTES_CLAROS, numero + "_consulta.xml"));
+        }
+
+        [Fact]
+        public void Consultas_em_duas_threads_gravam_cada_xml_sob_o_numero_da_sua_nfse()
+        {
+            EnviaLote("h", MONTES_CLAROS, "3143302");
+            string rps2 = Requisicao("consultarrps.xml", "Numero", "2");
+            string xmlRps2 = XmlPrefeitura(MONTES_CLAROS, Valor(Executa("ConsultarNfseRps", rps2, ambiente.Url), "Numero") + "_consulta.xml");
+            bool fim = false;
+            Thread outra = new Thread(() =>
+            {
+                while (!fim)
+                    new plugins.plugin_lanronexws().ConverteConsultarNfseRpsRespostaOrig(xmlRps2, Le<nfsetipos.BeltaroConsultarNfseRpsEnvio>(rps2));
+            });
+            outra.Start();
+
+            for (int i = 0; i < 20; i++)
+                Executa("ConsultarNfseRps", "consultarrps.xml", ambiente.Url);
+            fim = true;
+            outra.Join();
+
+            foreach (string arquivo in Directory.GetFiles(Path.Combine("xmlprefeitura", MONTES_CLAROS), "*_consulta.xml"))
+                Assert.Equal(Path.GetFileName(arquivo), plugins.plugin_lanronexws.retornaNumeroNfse(Valor(File.ReadAllText(arquivo), "Numero")) + "_consulta.xml");
         }
 
         [Fact]

@@ -585,9 +585,10 @@ namespace plugins
 
         }
         /// <summary>
-        /// Static: shared by all plugin instances and threads; each query and cancellation clears it
-        /// before converting its reply.
+        /// Static per thread: shared by the plugin instances of one thread only; each query and
+        /// cancellation clears it before converting its reply.
         /// </summary>
+        [ThreadStatic]
         private static string gsNumeroNota = "";
         private String ConsultarSituacaoLoteRps(BeltaroConsultarLoteRpsEnvio envio, string url, X509Certificate2 certificado)
         {
@@ -1669,8 +1670,8 @@ namespace plugins
             else
                 numeroNfse = listaNumero[0].InnerText;
 
-            // Static and shared across instances. The query and cancel methods clear it before
-            // conversion and read it after to decide whether to store the municipal XML.
+            // Static per thread, shared across instances. The query and cancel methods clear it
+            // before conversion and read it after to decide whether to store the municipal XML.
             gsNumeroNota = numeroNfse;
             // IncentivoFiscal is always sent as "2", whatever the municipal reply contains.
             string IncentivoFiscalNFSE = "2";
