@@ -105,7 +105,7 @@ namespace tests
         }
 
         [Fact]
-        public void Numero_2015_de_Montes_Claros_ganha_o_9_na_faixa_e_no_cancelamento()
+        public void Numero_2015_de_Montes_Claros_ganha_o_9_na_faixa_e_no_cancelamento_e_um_curto_vai_como_esta()
         {
             BeltaroConsultarNfseEnvio faixa = Le<BeltaroConsultarNfseEnvio>("consultarfaixa.xml");
             faixa.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial = "201500000000123";
@@ -115,6 +115,13 @@ namespace tests
             Assert.Equal("201590000000123", plugin.ConverteConsultarNfseEnvio(faixa, "3143302").Faixa.NumeroNfseInicial);
             Assert.Equal("201500000000123", plugin.ConverteConsultarNfseEnvio(faixa, "3171303").Faixa.NumeroNfseInicial);
             Assert.Equal("201590000000123", plugin.ConverteCancelarNfseEnvio(cancelamento).Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
+
+            faixa.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial = "1";
+            faixa.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseFinal = "2015";
+            cancelamento.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = "7";
+            nfse_lanronexws.ConsultarNfseFaixaEnvioFaixa curta = plugin.ConverteConsultarNfseEnvio(faixa, "3143302").Faixa;
+            Assert.Equal(new[] { "1", "2015" }, new[] { curta.NumeroNfseInicial, curta.NumeroNfseFinal });
+            Assert.Equal("7", plugin.ConverteCancelarNfseEnvio(cancelamento).Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
         }
     }
 }

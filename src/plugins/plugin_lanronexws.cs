@@ -2026,13 +2026,13 @@ namespace plugins
 
             if (CodigoMunicipio == "3143302")
             {
-                if (Numero.Substring(0, 4) == "2015")
+                if (Numero.Length > 4 && Numero.Substring(0, 4) == "2015")
                 {
                     // Only for municipality 3143302 and numbers whose first four characters are
                     // "2015": keeps "2015", inserts a '9', drops the fifth character and left-pads
                     // the rest to 10 digits. Example: "201500000000123" (15 chars) becomes "20159"
-                    // + "0000000123" = "201590000000123". A Numero shorter than 4 characters
-                    // throws here, and one of exactly 4 characters throws at Substring(5).
+                    // + "0000000123" = "201590000000123". A Numero of 4 characters or fewer is
+                    // sent unchanged.
                     Numero = "20159" + Numero.Substring(5).PadLeft(10, '0');
                 }
             }
