@@ -95,6 +95,22 @@ namespace tests
             Assert.Equal("1", Valor(respostas[0], "Situacao"));
         }
 
+        [Fact]
+        public void Mensagem_da_prefeitura_com_e_comercial_e_menor_que_chega_inteira_ao_integrador()
+        {
+            string mensagem = "<ListaMensagemRetorno xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><MensagemRetorno><Codigo>E4</Codigo>" +
+                "<Mensagem>Valor &amp; aliquota &lt; 0</Mensagem><Correcao>Use &lt;Aliquota&gt;</Correcao></MensagemRetorno></ListaMensagemRetorno>";
+            string[] respostas =
+            {
+                plugin.ConverteConsultarLoteRpsRespostaOrig(mensagem, Le<BeltaroConsultarLoteRpsEnvio>("consultarlote.xml")),
+                plugin.ConverteConsultarNfseRpsRespostaOrig(mensagem, Le<BeltaroConsultarNfseRpsEnvio>("consultarrps.xml")),
+                plugin.ConverteConsultarNfseFaixaRespostaOrig(mensagem, Le<BeltaroConsultarNfseEnvio>("consultarfaixa.xml")),
+                plugin.ConverteCancelarNfseRespostaOrig(mensagem, Le<BeltaroCancelarNfseEnvio>("cancelar.xml")),
+            };
+
+            Assert.All(respostas, r => Assert.Equal(new[] { "Valor & aliquota < 0", "Use <Aliquota>" }, new[] { Valor(r, "Mensagem"), Valor(r, "Correcao") }));
+        }
+
         [Theory]
         [InlineData("202600000000123", "123")]
         [InlineData("00045", "45")]

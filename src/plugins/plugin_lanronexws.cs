@@ -1489,8 +1489,8 @@ namespace plugins
                     sret = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
                             "<ListaMensagemRetorno>" +
                                 "<MensagemRetorno>" +
-                                    "<Codigo>" + xCodigoErro[0].InnerText + "</Codigo>" +
-                                    "<Mensagem>" + xMensagemErro[0].InnerText + "</Mensagem>" +
+                                    "<Codigo>" + xCodigoErro[0].InnerXml + "</Codigo>" +
+                                    "<Mensagem>" + xMensagemErro[0].InnerXml + "</Mensagem>" +
                                     "<Correcao></Correcao>" +
                                 "</MensagemRetorno>" +
                             "</ListaMensagemRetorno>" +
@@ -1498,7 +1498,7 @@ namespace plugins
 
                     // respConsultarLote is built but never returned or stored, so only sret
                     // reaches the integrator.
-                    respConsultarLote = "<ConsultarLoteRpsResposta><Situacao>3</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><mensagem>" + xMensagemErro[0].InnerText + "</mensagem><Correcao></Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>";
+                    respConsultarLote = "<ConsultarLoteRpsResposta><Situacao>3</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><mensagem>" + xMensagemErro[0].InnerXml + "</mensagem><Correcao></Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>";
 
                 }
                 else if (xMsgRetorno != null && xMsgRetorno.Count > 0)
@@ -1510,7 +1510,7 @@ namespace plugins
                         // Each MensagemRetorno is expected to hold Codigo, Mensagem and Correcao
                         // as its first three children. Fewer children throw, and the catch below
                         // turns that into E99.
-                        msgretorno = msgretorno + "<MensagemRetorno><Codigo>" + node.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + node.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" + node.ChildNodes.Item(2).InnerText + "</Correcao></MensagemRetorno>";
+                        msgretorno = msgretorno + "<MensagemRetorno><Codigo>" + node.ChildNodes.Item(0).InnerXml + "</Codigo><Mensagem>" + node.ChildNodes.Item(1).InnerXml + "</Mensagem><Correcao>" + node.ChildNodes.Item(2).InnerXml + "</Correcao></MensagemRetorno>";
                     }
 
                     sret = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
@@ -1586,9 +1586,9 @@ namespace plugins
                     foreach (XmlNode node in xErroRetorno)
                     {
                         lMsgRetorno = lMsgRetorno + "<MensagemRetorno>\n" +
-                                                        "<Codigo>" + node.ChildNodes.Item(0).InnerText + "</Codigo>\n" +
-                                                        "<Mensagem>" + node.ChildNodes.Item(1).InnerText + "</Mensagem>\n" +
-                                                        "<Correcao>" + node.ChildNodes.Item(2).InnerText + "</Correcao>\n" +
+                                                        "<Codigo>" + node.ChildNodes.Item(0).InnerXml + "</Codigo>\n" +
+                                                        "<Mensagem>" + node.ChildNodes.Item(1).InnerXml + "</Mensagem>\n" +
+                                                        "<Correcao>" + node.ChildNodes.Item(2).InnerXml + "</Correcao>\n" +
                                                     "</MensagemRetorno>\n";
                         // E92 and E180 report the lot as still pending (Situacao 2) rather than
                         // failed (3). One such code anywhere in the list overrides the default for
@@ -1766,7 +1766,7 @@ namespace plugins
                     // failing.
                     foreach (XmlNode node in xErroRetorno)
                     {
-                        msgretorno = msgretorno + "<MensagemRetorno><Codigo>" + node.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + node.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" + node.ChildNodes.Item(2).InnerText + "</Correcao></MensagemRetorno>";
+                        msgretorno = msgretorno + "<MensagemRetorno><Codigo>" + node.ChildNodes.Item(0).InnerXml + "</Codigo><Mensagem>" + node.ChildNodes.Item(1).InnerXml + "</Mensagem><Correcao>" + node.ChildNodes.Item(2).InnerXml + "</Correcao></MensagemRetorno>";
                     }
                     sret = "<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">\n<ListaMensagemRetorno>" + msgretorno + "</ListaMensagemRetorno>\n</ConsultarNfseRpsResposta>";
                 }
@@ -1823,7 +1823,7 @@ namespace plugins
                     string msgretorno = "";
                     foreach (XmlNode node in xErroRetorno)
                     {
-                        msgretorno = msgretorno + "<MensagemRetorno><Codigo>" + node.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + node.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" + node.ChildNodes.Item(2).InnerText + "</Correcao></MensagemRetorno>";
+                        msgretorno = msgretorno + "<MensagemRetorno><Codigo>" + node.ChildNodes.Item(0).InnerXml + "</Codigo><Mensagem>" + node.ChildNodes.Item(1).InnerXml + "</Mensagem><Correcao>" + node.ChildNodes.Item(2).InnerXml + "</Correcao></MensagemRetorno>";
                     }
                     sret = "<ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + msgretorno + "</ListaMensagemRetorno></ConsultarNfseFaixaResposta>";
                 }
@@ -1867,7 +1867,7 @@ namespace plugins
                     string msgretorno = "";
                     foreach (XmlNode node in xErroRetorno)
                     {
-                        msgretorno = msgretorno + "<MensagemRetorno>\n<Codigo>" + node.ChildNodes.Item(0).InnerText + "</Codigo>\n<Mensagem>" + node.ChildNodes.Item(1).InnerText + "</Mensagem>\n<Correcao>" + node.ChildNodes.Item(2).InnerText + "</Correcao>\n</MensagemRetorno>\n";
+                        msgretorno = msgretorno + "<MensagemRetorno>\n<Codigo>" + node.ChildNodes.Item(0).InnerXml + "</Codigo>\n<Mensagem>" + node.ChildNodes.Item(1).InnerXml + "</Mensagem>\n<Correcao>" + node.ChildNodes.Item(2).InnerXml + "</Correcao>\n</MensagemRetorno>\n";
                     }
                     sret = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">\n<ListaMensagemRetorno>\n" + msgretorno + "</ListaMensagemRetorno>\n</CancelarNfseResposta>";
                 }
