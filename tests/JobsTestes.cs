@@ -115,11 +115,12 @@ namespace tests
             EnviaLote("h", MONTES_CLAROS, "3143302");
             string rps2 = Requisicao("consultarrps.xml", "Numero", "2");
             string xmlRps2 = XmlPrefeitura(MONTES_CLAROS, Valor(Executa("ConsultarNfseRps", rps2, ambiente.Url), "Numero") + "_consulta.xml");
+            nfsetipos.BeltaroConsultarNfseRpsEnvio envioRps2 = Le<nfsetipos.BeltaroConsultarNfseRpsEnvio>(rps2);
             bool fim = false;
             Thread outra = new Thread(() =>
             {
                 while (!fim)
-                    new plugins.plugin_lanronexws().ConverteConsultarNfseRpsRespostaOrig(xmlRps2, Le<nfsetipos.BeltaroConsultarNfseRpsEnvio>(rps2));
+                    new plugins.plugin_lanronexws().ConverteConsultarNfseRpsRespostaOrig(xmlRps2, envioRps2);
             });
             outra.Start();
 
