@@ -17,10 +17,10 @@ namespace proxy_lanronexws {
         [SoapDocumentMethod("https://www.ereceita.net.br/RecepcionarLoteRps", RequestElementName="RecepcionarLoteRpsRequest", RequestNamespace="http://webservice.ereceita.net.br/soap/NfseWebService", ResponseNamespace="http://webservice.ereceita.net.br/soap/NfseWebService", Use=SoapBindingUse.Literal, ParameterStyle=SoapParameterStyle.Wrapped)]
         [return: System.Xml.Serialization.XmlElement("outputXML")]
         public string RecepcionarLoteRps(string nfseCabecMsg, string nfseDadosMsg) {
-            object[] resultadoances = this.Invoke("RecepcionarLoteRps", new object[] {
+            object[] results = this.Invoke("RecepcionarLoteRps", new object[] {
                         nfseCabecMsg,
                         nfseDadosMsg});
-            return ((string)(resultadoances[0]));
+            return ((string)(results[0]));
         }
         
         public System.IAsyncResult BeginRecepcionarLoteRps(string nfseCabecMsg, string nfseDadosMsg, System.AsyncCallback callback, object asyncState) {
@@ -30,16 +30,16 @@ namespace proxy_lanronexws {
         }
         
         public string EndRecepcionarLoteRps(System.IAsyncResult asyncResult) {
-            object[] resultadoances = this.EndInvoke(asyncResult);
-            return ((string)(resultadoances[0]));
+            object[] results = this.EndInvoke(asyncResult);
+            return ((string)(results[0]));
         }
         [SoapDocumentMethod("https://www.ereceita.net.br/RecepcionarLoteRpsSincrono", RequestElementName="RecepcionarLoteRpsSincronoRequest", RequestNamespace="http://webservice.ereceita.net.br/soap/NfseWebService", ResponseNamespace="http://webservice.ereceita.net.br/soap/NfseWebService", Use=SoapBindingUse.Literal, ParameterStyle=SoapParameterStyle.Wrapped)]
         [return: System.Xml.Serialization.XmlElement("outputXML")]
         public string RecepcionarLoteRpsSincrono(string nfseCabecMsg, string nfseDadosMsg) {
-            object[] resultadoances = this.Invoke("RecepcionarLoteRpsSincrono", new object[] {
+            object[] results = this.Invoke("RecepcionarLoteRpsSincrono", new object[] {
                         nfseCabecMsg,
                         nfseDadosMsg});
-            return ((string)(resultadoances[0]));
+            return ((string)(results[0]));
         }
         
         public System.IAsyncResult BeginRecepcionarLoteRpsSincrono(string nfseCabecMsg, string nfseDadosMsg, System.AsyncCallback callback, object asyncState) {
@@ -49,16 +49,16 @@ namespace proxy_lanronexws {
         }
         
         public string EndRecepcionarLoteRpsSincrono(System.IAsyncResult asyncResult) {
-            object[] resultadoances = this.EndInvoke(asyncResult);
-            return ((string)(resultadoances[0]));
+            object[] results = this.EndInvoke(asyncResult);
+            return ((string)(results[0]));
         }
         [SoapDocumentMethod("https://www.ereceita.net.br/GerarNfse", RequestElementName="GerarNfseRequest", RequestNamespace="http://webservice.ereceita.net.br/soap/NfseWebService", ResponseNamespace="http://webservice.ereceita.net.br/soap/NfseWebService", Use=SoapBindingUse.Literal, ParameterStyle=SoapParameterStyle.Wrapped)]
         [return: System.Xml.Serialization.XmlElement("outputXML")]
         public string GerarNfse(string nfseCabecMsg, string nfseDadosMsg) {
-            object[] resultadoances = this.Invoke("GerarNfse", new object[] {
+            object[] results = this.Invoke("GerarNfse", new object[] {
                         nfseCabecMsg,
                         nfseDadosMsg});
-            return ((string)(resultadoances[0]));
+            return ((string)(results[0]));
         }
         
         public System.IAsyncResult BeginGerarNfse(string nfseCabecMsg, string nfseDadosMsg, System.AsyncCallback callback, object asyncState) {
@@ -68,16 +68,16 @@ namespace proxy_lanronexws {
         }
         
         public string EndGerarNfse(System.IAsyncResult asyncResult) {
-            object[] resultadoances = this.EndInvoke(asyncResult);
-            return ((string)(resultadoances[0]));
+            object[] results = this.EndInvoke(asyncResult);
+            return ((string)(results[0]));
         }
         [SoapDocumentMethod("https://www.ereceita.net.br/CancelarNfse", RequestElementName="CancelarNfseRequest", RequestNamespace="http://webservice.ereceita.net.br/soap/NfseWebService", ResponseNamespace="http://webservice.ereceita.net.br/soap/NfseWebService", Use=SoapBindingUse.Literal, ParameterStyle=SoapParameterStyle.Wrapped)]
         [return: System.Xml.Serialization.XmlElement("outputXML")]
         public string CancelarNfse(string nfseCabecMsg, string nfseDadosMsg) {
-            object[] resultadoances = this.Invoke("CancelarNfse", new object[] {
+            object[] results = this.Invoke("CancelarNfse", new object[] {
                         nfseCabecMsg,
                         nfseDadosMsg});
-            return ((string)(resultadoances[0]));
+            return ((string)(results[0]));
         }
         
         public System.IAsyncResult BeginCancelarNfse(string nfseCabecMsg, string nfseDadosMsg, System.AsyncCallback callback, object asyncState) {
@@ -87,16 +87,16 @@ namespace proxy_lanronexws {
         }
         
         public string EndCancelarNfse(System.IAsyncResult asyncResult) {
-            object[] resultadoances = this.EndInvoke(asyncResult);
-            return ((string)(resultadoances[0]));
+            object[] results = this.EndInvoke(asyncResult);
+            return ((string)(results[0]));
         }
         [SoapDocumentMethod("https://www.ereceita.net.br/SubstituirNfse", RequestElementName="SubstituirNfseRequest", RequestNamespace="http://webservice.ereceita.net.br/soap/NfseWebService", ResponseNamespace="http://webservice.ereceita.net.br/soap/NfseWebService", Use=SoapBindingUse.Literal, ParameterStyle=SoapParameterStyle.Wrapped)]
         [return: System.Xml.Serialization.XmlElement("outputXML")]
         public string SubstituirNfse(string nfseCabecMsg, string nfseDadosMsg) {
-            object[] resultadoances = this.Invoke("SubstituirNfse", new object[] {
+            object[] results = this.Invoke("SubstituirNfse", new object[] {
                         nfseCabecMsg,
                         nfseDadosMsg});
-            return ((string)(resultadoances[0]));
+            return ((string)(results[0]));
         }
         
         public System.IAsyncResult BeginSubstituirNfse(string nfseCabecMsg, string nfseDadosMsg, System.AsyncCallback callback, object asyncState) {
@@ -106,16 +106,16 @@ namespace proxy_lanronexws {
         }
         
         public string EndSubstituirNfse(System.IAsyncResult asyncResult) {
-            object[] resultadoances = this.EndInvoke(asyncResult);
-            return ((string)(resultadoances[0]));
+            object[] results = this.EndInvoke(asyncResult);
+            return ((string)(results[0]));
         }
         [SoapDocumentMethod("https://www.ereceita.net.br/ConsultarLoteRps", RequestElementName="ConsultarLoteRpsRequest", RequestNamespace="http://webservice.ereceita.net.br/soap/NfseWebService", ResponseNamespace="http://webservice.ereceita.net.br/soap/NfseWebService", Use=SoapBindingUse.Literal, ParameterStyle=SoapParameterStyle.Wrapped)]
         [return: System.Xml.Serialization.XmlElement("outputXML")]
         public string ConsultarLoteRps(string nfseCabecMsg, string nfseDadosMsg) {
-            object[] resultadoances = this.Invoke("ConsultarLoteRps", new object[] {
+            object[] results = this.Invoke("ConsultarLoteRps", new object[] {
                         nfseCabecMsg,
                         nfseDadosMsg});
-            return ((string)(resultadoances[0]));
+            return ((string)(results[0]));
         }
         
         public System.IAsyncResult BeginConsultarLoteRps(string nfseCabecMsg, string nfseDadosMsg, System.AsyncCallback callback, object asyncState) {
@@ -125,16 +125,16 @@ namespace proxy_lanronexws {
         }
         
         public string EndConsultarLoteRps(System.IAsyncResult asyncResult) {
-            object[] resultadoances = this.EndInvoke(asyncResult);
-            return ((string)(resultadoances[0]));
+            object[] results = this.EndInvoke(asyncResult);
+            return ((string)(results[0]));
         }
         [SoapDocumentMethod("https://www.ereceita.net.br/ConsultarNfsePorRps", RequestElementName="ConsultarNfsePorRpsRequest", RequestNamespace="http://webservice.ereceita.net.br/soap/NfseWebService", ResponseNamespace="http://webservice.ereceita.net.br/soap/NfseWebService", Use=SoapBindingUse.Literal, ParameterStyle=SoapParameterStyle.Wrapped)]
         [return: System.Xml.Serialization.XmlElement("outputXML")]
         public string ConsultarNfsePorRps(string nfseCabecMsg, string nfseDadosMsg) {
-            object[] resultadoances = this.Invoke("ConsultarNfsePorRps", new object[] {
+            object[] results = this.Invoke("ConsultarNfsePorRps", new object[] {
                         nfseCabecMsg,
                         nfseDadosMsg});
-            return ((string)(resultadoances[0]));
+            return ((string)(results[0]));
         }
         
         public System.IAsyncResult BeginConsultarNfsePorRps(string nfseCabecMsg, string nfseDadosMsg, System.AsyncCallback callback, object asyncState) {
@@ -144,16 +144,16 @@ namespace proxy_lanronexws {
         }
         
         public string EndConsultarNfsePorRps(System.IAsyncResult asyncResult) {
-            object[] resultadoances = this.EndInvoke(asyncResult);
-            return ((string)(resultadoances[0]));
+            object[] results = this.EndInvoke(asyncResult);
+            return ((string)(results[0]));
         }
         [SoapDocumentMethod("https://www.ereceita.net.br/ConsultarNfseFaixa", RequestElementName="ConsultarNfseFaixaRequest", RequestNamespace="http://webservice.ereceita.net.br/soap/NfseWebService", ResponseNamespace="http://webservice.ereceita.net.br/soap/NfseWebService", Use=SoapBindingUse.Literal, ParameterStyle=SoapParameterStyle.Wrapped)]
         [return: System.Xml.Serialization.XmlElement("outputXML")]
         public string ConsultarNfseFaixa(string nfseCabecMsg, string nfseDadosMsg) {
-            object[] resultadoances = this.Invoke("ConsultarNfseFaixa", new object[] {
+            object[] results = this.Invoke("ConsultarNfseFaixa", new object[] {
                         nfseCabecMsg,
                         nfseDadosMsg});
-            return ((string)(resultadoances[0]));
+            return ((string)(results[0]));
         }
         
         public System.IAsyncResult BeginConsultarNfseFaixa(string nfseCabecMsg, string nfseDadosMsg, System.AsyncCallback callback, object asyncState) {
@@ -163,8 +163,8 @@ namespace proxy_lanronexws {
         }
         
         public string EndConsultarNfseFaixa(System.IAsyncResult asyncResult) {
-            object[] resultadoances = this.EndInvoke(asyncResult);
-            return ((string)(resultadoances[0]));
+            object[] results = this.EndInvoke(asyncResult);
+            return ((string)(results[0]));
         }
     }
 }
