@@ -2024,7 +2024,7 @@ namespace plugins
                 Log.WriteLine("Favor informar Código Município na Chave do Configurador.");
             }
 
-            if (CodigoMunicipio == "3143302")
+            if (CodigoMunicipio == MONTES_CLAROS.ToString())
             {
                 if (Numero.Length > 4 && Numero.Substring(0, 4) == "2015")
                 {
