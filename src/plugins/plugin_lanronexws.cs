@@ -264,7 +264,7 @@ namespace plugins
                 string pref_retorno;
 
                 // Protocolo must not be null, or Split throws before any routing happens.
-                string[] prot = envio.ConsultarLoteRpsEnvio.Protocolo.Split(Convert.ToChar("."));
+                string[] prot = envio.ConsultarLoteRpsEnvio.Protocolo.Split('.');
 
                 pref_retorno = "";
 
@@ -305,7 +305,7 @@ namespace plugins
                 }
                 string pref_retorno;
 
-                String[] prot = envio.ConsultarLoteRpsEnvio.Protocolo.Split(Convert.ToChar("."));
+                String[] prot = envio.ConsultarLoteRpsEnvio.Protocolo.Split('.');
 
                 pref_retorno = "";
 
@@ -1290,7 +1290,7 @@ namespace plugins
                 }
                 // A CodigoPais that is missing, unparsable or zero leaves CodigoPais at 0. The
                 // field is then marked as not specified, so it is not serialized.
-                nfseDest.EnderecoPrestadorServico.CodigoPaisSpecified = (nfseDest.EnderecoPrestadorServico.CodigoPais == 0 ? false : true);
+                nfseDest.EnderecoPrestadorServico.CodigoPaisSpecified = nfseDest.EnderecoPrestadorServico.CodigoPais != 0;
                 nfseDest.EnderecoPrestadorServico.Cep = nfseOrig.PrestadorServico.Endereco.Cep;
             }
             if (nfseOrig.OrgaoGerador != null)
@@ -1314,8 +1314,8 @@ namespace plugins
             destSubstInfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo = origSubstInfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo;
             destSubstInfDeclaracaoPrestacaoServico.Rps.DataEmissao = origSubstInfDeclaracaoPrestacaoServico.Rps.DataEmissao;
             // Status is always 1 in the converted RPS, and no substituted RPS is carried over.
-            destSubstInfDeclaracaoPrestacaoServico.Rps.Status = (sbyte)1;
-            destSubstInfDeclaracaoPrestacaoServico.Rps.RpsSubstituido = (nfsetipos.tcIdentificacaoRps)null;
+            destSubstInfDeclaracaoPrestacaoServico.Rps.Status = 1;
+            destSubstInfDeclaracaoPrestacaoServico.Rps.RpsSubstituido = null;
             destSubstInfDeclaracaoPrestacaoServico.Competencia = origSubstInfDeclaracaoPrestacaoServico.Competencia;
             if (origSubstInfDeclaracaoPrestacaoServico.Servico != null)
             {
@@ -1400,7 +1400,7 @@ namespace plugins
                     // CodigoPaisSpecified depends only on the source text being non-empty. It
                     // stays true even if the Convert.ToInt16 below fails and leaves CodigoPais at
                     // its default.
-                    destSubstInfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoPaisSpecified = !(origSubstInfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoPais == null) && !(origSubstInfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoPais == "");
+                    destSubstInfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoPaisSpecified = origSubstInfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoPais != null && origSubstInfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoPais != "";
                     try
                     {
                         destSubstInfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoPais = Convert.ToInt16(origSubstInfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoPais);
@@ -1418,8 +1418,8 @@ namespace plugins
                     destSubstInfDeclaracaoPrestacaoServico.Tomador.Contato.Telefone = origSubstInfDeclaracaoPrestacaoServico.Tomador.Contato.Telefone;
                 }
             }
-            destSubstInfDeclaracaoPrestacaoServico.Intermediario = (nfsetipos.tcDadosIntermediario)null;
-            destSubstInfDeclaracaoPrestacaoServico.ConstrucaoCivil = (nfsetipos.tcDadosConstrucaoCivil)null;
+            destSubstInfDeclaracaoPrestacaoServico.Intermediario = null;
+            destSubstInfDeclaracaoPrestacaoServico.ConstrucaoCivil = null;
             destSubstInfDeclaracaoPrestacaoServico.RegimeEspecialTributacaoSpecified = origSubstInfDeclaracaoPrestacaoServico.RegimeEspecialTributacaoSpecified;
             destSubstInfDeclaracaoPrestacaoServico.RegimeEspecialTributacao = origSubstInfDeclaracaoPrestacaoServico.RegimeEspecialTributacao;
             destSubstInfDeclaracaoPrestacaoServico.OptanteSimplesNacional = origSubstInfDeclaracaoPrestacaoServico.OptanteSimplesNacional;
