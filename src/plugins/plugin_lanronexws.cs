@@ -65,11 +65,11 @@ namespace plugins
         {
             Log.WriteLine("plugin_lanronexws BeltaroEnviarLoteRps " + VERSAO);
             nfse_lanronexws.EnviarLoteRpsEnvio loteEnvio;
-            Stream stmsocio;
+            Stream stm;
             XmlSerializer serializer;
             byte[] buffer;
-            string xmlenviosocio;
-            XmlDocument xmlDocumentoSocioNaoSinc;
+            string xml;
+            XmlDocument xmlDocumentoLote;
             string pref_retorno;
 
             // Only the configurator value "nao" (trimmed, any case) selects the asynchronous
@@ -78,37 +78,37 @@ namespace plugins
             {
                 loteEnvio = ConverteEnviarLoteRpsEnvio(envio);
 
-                stmsocio = new MemoryStream(512000);
+                stm = new MemoryStream(512000);
                 serializer = new XmlSerializer(typeof(nfse_lanronexws.EnviarLoteRpsEnvio));
-                serializer.Serialize(stmsocio, loteEnvio);
-                stmsocio.Seek(0, SeekOrigin.Begin);
-                buffer = new byte[stmsocio.Length];
+                serializer.Serialize(stm, loteEnvio);
+                stm.Seek(0, SeekOrigin.Begin);
+                buffer = new byte[stm.Length];
                 // A single Read fills the buffer; this works because a MemoryStream returns
                 // everything requested. 512000 is only the initial capacity, not a size limit.
-                stmsocio.Read(buffer, 0, (int)stmsocio.Length);
-                xmlenviosocio = Encoding.UTF8.GetString(buffer);
-                Log.WriteLine("ENVIO convertido\r\n" + xmlenviosocio);
+                stm.Read(buffer, 0, (int)stm.Length);
+                xml = Encoding.UTF8.GetString(buffer);
+                Log.WriteLine("ENVIO convertido\r\n" + xml);
 
-                xmlDocumentoSocioNaoSinc = new XmlDocument();
-                xmlDocumentoSocioNaoSinc.LoadXml(xmlenviosocio);
+                xmlDocumentoLote = new XmlDocument();
+                xmlDocumentoLote.LoadXml(xml);
                 //Assina nó InfDeclaracaoPrestacaoServico / LoteRps
                 if (certificado != null)
                 {
                     Log.WriteLine("certificado versao:" + certificado.Version);
                     Log.WriteLine("certificado expira:" + certificado.GetExpirationDateString());
-                    AssinadorXml.AssinaXML(certificado, "InfDeclaracaoPrestacaoServico", "Id", null, ref xmlDocumentoSocioNaoSinc);
+                    AssinadorXml.AssinaXML(certificado, "InfDeclaracaoPrestacaoServico", "Id", null, ref xmlDocumentoLote);
                     // InfDeclaracaoPrestacaoServico is signed before LoteRps. The lot signature
                     // therefore covers the already signed RPS, and swapping the two calls would
                     // make the RPS signatures invalidate the lot digest.
-                    AssinadorXml.AssinaXML(certificado, "LoteRps", "Id", null, ref xmlDocumentoSocioNaoSinc);
+                    AssinadorXml.AssinaXML(certificado, "LoteRps", "Id", null, ref xmlDocumentoLote);
                 }
-                xmlenviosocio = xmlDocumentoSocioNaoSinc.OuterXml;
+                xml = xmlDocumentoLote.OuterXml;
 
-                Log.WriteLine("ENVIO assinado\r\n" + xmlenviosocio);
+                Log.WriteLine("ENVIO assinado\r\n" + xml);
 
                 // Validation happens after signing and before sending. The ValidadorXml behaviour
                 // on failure decides whether an invalid lot still goes out.
-                ValidadorXml.ValidaXML(NAMESPACE, "nfse_lanronexws.xsd", xmlDocumentoSocioNaoSinc);
+                ValidadorXml.ValidaXML(NAMESPACE, "nfse_lanronexws.xsd", xmlDocumentoLote);
 
                 // Any Ambiente other than "p", compared case-insensitively, goes to the test
                 // (homologação) proxies.
@@ -129,9 +129,9 @@ namespace plugins
                     // ComplementoLote. Only Vicosa goes to its own proxy; every other code uses
                     // the default service.
                     if (envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio == VICOSA)
-                        pref_retorno = wservice_vicosa.RecepcionarLoteRps(CABECALHO, xmlenviosocio);
+                        pref_retorno = wservice_vicosa.RecepcionarLoteRps(CABECALHO, xml);
                     else
-                        pref_retorno = wservice.RecepcionarLoteRps(CABECALHO, xmlenviosocio);
+                        pref_retorno = wservice.RecepcionarLoteRps(CABECALHO, xml);
                     Log.WriteLine("RESPOSTA\r\n" + pref_retorno);
                 }
                 else
@@ -146,9 +146,9 @@ namespace plugins
                     }
                     pref_retorno = "";
                     if (envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio == VICOSA)
-                        pref_retorno = wservice_vicosa.RecepcionarLoteRps(CABECALHO, xmlenviosocio);
+                        pref_retorno = wservice_vicosa.RecepcionarLoteRps(CABECALHO, xml);
                     else
-                        pref_retorno = wservice.RecepcionarLoteRps(CABECALHO, xmlenviosocio);
+                        pref_retorno = wservice.RecepcionarLoteRps(CABECALHO, xml);
                     Log.WriteLine("RESPOSTA\r\n" + pref_retorno);
                 }
                 // Both the asynchronous and synchronous sends are converted by the same routine,
@@ -160,30 +160,30 @@ namespace plugins
                 nfse_lanronexws.EnviarLoteRpsSincronoEnvio loteEnvioSinc;
                 loteEnvioSinc = ConverteEnviarLoteRpsSincronoEnvio(envio);
 
-                stmsocio = new MemoryStream(512000);
+                stm = new MemoryStream(512000);
                 serializer = new XmlSerializer(typeof(nfse_lanronexws.EnviarLoteRpsSincronoEnvio));
-                serializer.Serialize(stmsocio, loteEnvioSinc);
-                stmsocio.Seek(0, SeekOrigin.Begin);
-                buffer = new byte[stmsocio.Length];
-                stmsocio.Read(buffer, 0, (int)stmsocio.Length);
-                xmlenviosocio = Encoding.UTF8.GetString(buffer);
-                Log.WriteLine("ENVIO convertido\r\n" + xmlenviosocio);
+                serializer.Serialize(stm, loteEnvioSinc);
+                stm.Seek(0, SeekOrigin.Begin);
+                buffer = new byte[stm.Length];
+                stm.Read(buffer, 0, (int)stm.Length);
+                xml = Encoding.UTF8.GetString(buffer);
+                Log.WriteLine("ENVIO convertido\r\n" + xml);
 
-                xmlDocumentoSocioNaoSinc = new XmlDocument();
-                xmlDocumentoSocioNaoSinc.LoadXml(xmlenviosocio);
+                xmlDocumentoLote = new XmlDocument();
+                xmlDocumentoLote.LoadXml(xml);
                 //Assina nó InfDeclaracaoPrestacaoServico / LoteRps
                 if (certificado != null)
                 {
                     Log.WriteLine("certificado versao:" + certificado.Version);
                     Log.WriteLine("certificado expira:" + certificado.GetExpirationDateString());
-                    AssinadorXml.AssinaXML(certificado, "InfDeclaracaoPrestacaoServico", "Id", null, ref xmlDocumentoSocioNaoSinc);
-                    AssinadorXml.AssinaXML(certificado, "LoteRps", "Id", null, ref xmlDocumentoSocioNaoSinc);
+                    AssinadorXml.AssinaXML(certificado, "InfDeclaracaoPrestacaoServico", "Id", null, ref xmlDocumentoLote);
+                    AssinadorXml.AssinaXML(certificado, "LoteRps", "Id", null, ref xmlDocumentoLote);
                 }
-                xmlenviosocio = xmlDocumentoSocioNaoSinc.OuterXml;
+                xml = xmlDocumentoLote.OuterXml;
 
-                Log.WriteLine("ENVIO assinado\r\n" + xmlenviosocio);
+                Log.WriteLine("ENVIO assinado\r\n" + xml);
 
-                ValidadorXml.ValidaXML(NAMESPACE, "nfse_lanronexws.xsd", xmlDocumentoSocioNaoSinc);
+                ValidadorXml.ValidaXML(NAMESPACE, "nfse_lanronexws.xsd", xmlDocumentoLote);
 
                 if (envio.Ambiente.ToLower().Equals("p"))
                 {
@@ -197,9 +197,9 @@ namespace plugins
                     }
                     pref_retorno = "";
                     if (envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio == VICOSA)
-                        pref_retorno = wservice_vicosa.RecepcionarLoteRpsSincrono(CABECALHO, xmlenviosocio);
+                        pref_retorno = wservice_vicosa.RecepcionarLoteRpsSincrono(CABECALHO, xml);
                     else
-                        pref_retorno = wservice.RecepcionarLoteRpsSincrono(CABECALHO, xmlenviosocio);
+                        pref_retorno = wservice.RecepcionarLoteRpsSincrono(CABECALHO, xml);
                     Log.WriteLine("RESPOSTA\r\n" + pref_retorno);
                 }
                 else
@@ -214,9 +214,9 @@ namespace plugins
                     }
                     pref_retorno = "";
                     if (envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio == VICOSA)
-                        pref_retorno = wservice_vicosa.RecepcionarLoteRpsSincrono(CABECALHO, xmlenviosocio);
+                        pref_retorno = wservice_vicosa.RecepcionarLoteRpsSincrono(CABECALHO, xml);
                     else
-                        pref_retorno = wservice.RecepcionarLoteRpsSincrono(CABECALHO, xmlenviosocio);
+                        pref_retorno = wservice.RecepcionarLoteRpsSincrono(CABECALHO, xml);
                     Log.WriteLine("RESPOSTA\r\n" + pref_retorno);
                 }
                 resposta = converteEnviarLoteRpsRespostaOrig(pref_retorno, envio);
