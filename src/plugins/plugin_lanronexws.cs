@@ -233,11 +233,11 @@ namespace plugins
         {
             Log.WriteLine("plugin_lanronexws BeltaroConsultarLoteRps " + VERSAO);
 
-            nfse_lanronexws.ConsultarLoteRpsEnvio respPref = ConverteConsultarLoteRpsEnvio(envio);
+            nfse_lanronexws.ConsultarLoteRpsEnvio envioPref = ConverteConsultarLoteRpsEnvio(envio);
 
             Stream stm = new MemoryStream(512000);
             XmlSerializer serializer = new XmlSerializer(typeof(nfse_lanronexws.ConsultarLoteRpsEnvio));
-            serializer.Serialize(stm, respPref);
+            serializer.Serialize(stm, envioPref);
             stm.Seek(0, SeekOrigin.Begin);
             byte[] buffer = new byte[stm.Length];
             stm.Read(buffer, 0, (int)stm.Length);
@@ -351,11 +351,11 @@ namespace plugins
         {
             Log.WriteLine("plugin_lanronexws BeltaroConsultarNfseRps " + VERSAO);
 
-            nfse_lanronexws.ConsultarNfseRpsEnvio respPref = ConverteConsultarNfseRpsEnvio(envio);
+            nfse_lanronexws.ConsultarNfseRpsEnvio envioPref = ConverteConsultarNfseRpsEnvio(envio);
 
             Stream stm = new MemoryStream(512000);
             XmlSerializer serializer = new XmlSerializer(typeof(nfse_lanronexws.ConsultarNfseRpsEnvio));
-            serializer.Serialize(stm, respPref);
+            serializer.Serialize(stm, envioPref);
             stm.Seek(0, SeekOrigin.Begin);
             byte[] buffer = new byte[stm.Length];
             stm.Read(buffer, 0, (int)stm.Length);
@@ -432,11 +432,11 @@ namespace plugins
             String codigoMunicipio;
             codigoMunicipio = Funcoes.FunGenericas.BuscaChaveConfigurador(envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item);
 
-            nfse_lanronexws.ConsultarNfseFaixaEnvio respPref = ConverteConsultarNfseEnvio(envio, codigoMunicipio);
+            nfse_lanronexws.ConsultarNfseFaixaEnvio envioPref = ConverteConsultarNfseEnvio(envio, codigoMunicipio);
 
             Stream stm = new MemoryStream(512000);
             XmlSerializer serializer = new XmlSerializer(typeof(nfse_lanronexws.ConsultarNfseFaixaEnvio));
-            serializer.Serialize(stm, respPref);
+            serializer.Serialize(stm, envioPref);
             stm.Seek(0, SeekOrigin.Begin);
             byte[] buffer = new byte[stm.Length];
             stm.Read(buffer, 0, (int)stm.Length);
@@ -502,11 +502,11 @@ namespace plugins
         {
             Log.WriteLine("plugin_lanronexws BeltaroCancelarNfse " + VERSAO);
 
-            nfse_lanronexws.CancelarNfseEnvio respPref = ConverteCancelarNfseEnvio(envio);
+            nfse_lanronexws.CancelarNfseEnvio envioPref = ConverteCancelarNfseEnvio(envio);
 
             Stream stm = new MemoryStream(512000);
             XmlSerializer serializer = new XmlSerializer(typeof(nfse_lanronexws.CancelarNfseEnvio));
-            serializer.Serialize(stm, respPref);
+            serializer.Serialize(stm, envioPref);
             stm.Seek(0, SeekOrigin.Begin);
             byte[] buffer = new byte[stm.Length];
             stm.Read(buffer, 0, (int)stm.Length);
