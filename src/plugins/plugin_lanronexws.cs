@@ -1148,19 +1148,19 @@ namespace plugins
             }
             if (orig.Item.GetType() == typeof(nfse_lanronexws.tcRetCancelamento))
             {
-                nfse_lanronexws.tcRetCancelamento list = (nfse_lanronexws.tcRetCancelamento)orig.Item;
+                nfse_lanronexws.tcRetCancelamento retCancelamento = (nfse_lanronexws.tcRetCancelamento)orig.Item;
                 // When the municipality confirms without a NfseCancelamento block, the response is
                 // returned without an Item.
-                if (list.NfseCancelamento == null)
+                if (retCancelamento.NfseCancelamento == null)
                     return (dest);
-                nfsetipos.RetCancelamento l = new nfsetipos.RetCancelamento();
-                l.NfseCancelamento = new nfsetipos.tcCancelamentoNfse[1];
-                l.NfseCancelamento[0] = new nfsetipos.tcCancelamentoNfse();
-                l.NfseCancelamento[0].versao = "2.00";
+                nfsetipos.RetCancelamento ret = new nfsetipos.RetCancelamento();
+                ret.NfseCancelamento = new nfsetipos.tcCancelamentoNfse[1];
+                ret.NfseCancelamento[0] = new nfsetipos.tcCancelamentoNfse();
+                ret.NfseCancelamento[0].versao = "2.00";
                 nfsetipos.tcConfirmacaoCancelamento conf = new nfsetipos.tcConfirmacaoCancelamento();
 
-                nfse_lanronexws.tcCancelamentoNfse plist = list.NfseCancelamento;
-                nfse_lanronexws.tcConfirmacaoCancelamento conforig = plist.Confirmacao;
+                nfse_lanronexws.tcCancelamentoNfse cancelamento = retCancelamento.NfseCancelamento;
+                nfse_lanronexws.tcConfirmacaoCancelamento conforig = cancelamento.Confirmacao;
                 if (conforig.Pedido != null && conforig.Pedido.InfPedidoCancelamento != null)
                 {
                     conf.Pedido = new nfsetipos.tcPedidoCancelamento();
@@ -1187,8 +1187,8 @@ namespace plugins
                     }
                 }
                 conf.DataHora = conforig.DataHora;
-                l.NfseCancelamento[0].Confirmacao = conf;
-                dest.Item = l;
+                ret.NfseCancelamento[0].Confirmacao = conf;
+                dest.Item = ret;
             }
             return (dest);
         }
