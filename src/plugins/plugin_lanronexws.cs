@@ -1461,8 +1461,6 @@ namespace plugins
         private string converteEnviarLoteRpsRespostaOrig(string respPref, BeltaroEnviarLoteRpsEnvio envio)
         {
             string sret = "";
-            string respConsultarLote = "";
-            string cnpj = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item;
 
             // recupera os dados da resposta no formato Prefeitura
             XmlDocument respostaPrefRet = new XmlDocument();
@@ -1495,15 +1493,9 @@ namespace plugins
                                 "</MensagemRetorno>" +
                             "</ListaMensagemRetorno>" +
                          "</EnviarLoteRpsResposta>";
-
-                    // respConsultarLote is built but never returned or stored, so only sret
-                    // reaches the integrator.
-                    respConsultarLote = "<ConsultarLoteRpsResposta><Situacao>3</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><mensagem>" + xMensagemErro[0].InnerXml + "</mensagem><Correcao></Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>";
-
                 }
                 else if (xMsgRetorno != null && xMsgRetorno.Count > 0)
                 {
-                    xMsgRetorno = respostaPrefRet.GetElementsByTagName("MensagemRetorno", "*");
                     string msgretorno = "";
                     foreach (XmlNode node in xMsgRetorno)
                     {
@@ -1516,8 +1508,6 @@ namespace plugins
                     sret = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
                             "<ListaMensagemRetorno>" + msgretorno + "</ListaMensagemRetorno>" +
                          "</EnviarLoteRpsResposta>";
-
-                    respConsultarLote = "<ConsultarLoteRpsResposta><Situacao>3</Situacao><ListaMensagemRetorno>" + msgretorno + "<ListaMensagemRetorno><ConsultarLoteRpsResposta>";
                 }
                 else
                 {
@@ -1561,7 +1551,7 @@ namespace plugins
                 // recupera os dados da resposta no formato Prefeitura
                 XmlDocument respostaPrefRet = new XmlDocument();
                 respostaPrefRet.XmlResolver = null;
-                XmlNodeList xNumeroNfse = null, xErroRetorno = null;
+                XmlNodeList xErroRetorno = null;
 
                 try
                 {
@@ -1575,7 +1565,6 @@ namespace plugins
                     respPref = "<?xml version=\"1.0\"?>" + respPref;
                     respostaPrefRet.LoadXml(respPref);
                 }
-                xNumeroNfse = respostaPrefRet.GetElementsByTagName("Numero", "*");
                 xErroRetorno = respostaPrefRet.GetElementsByTagName("MensagemRetorno", "*");
                 // Any MensagemRetorno in the reply takes precedence over invoice data, even if
                 // Numero elements are also present.
@@ -1620,7 +1609,7 @@ namespace plugins
                 // Situacao 1 is used here, unlike the 3 used for messages returned by the
                 // municipality, so a conversion error does not report the lot as processed with
                 // errors.
-                string msgretorno = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>1</Situacao>\n" +
+                sret = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>1</Situacao>\n" +
                                 "<ListaMensagemRetorno>\n" +
                                     "<MensagemRetorno>\n" +
                                         "<Codigo>E99</Codigo>\n" +
@@ -1629,7 +1618,6 @@ namespace plugins
                                     "</MensagemRetorno>\n" +
                                 "</ListaMensagemRetorno>\n" +
                             "</ConsultarLoteRpsResposta>";
-                sret = msgretorno;
             }
 
             return sret;
@@ -1776,7 +1764,7 @@ namespace plugins
             {
                 Log.WriteLine("Nota com erro 2(catch): " + e.Message);
 
-                string msgretorno = "<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">\n" +
+                sret = "<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">\n" +
                                 "<ListaMensagemRetorno>\n" +
                                     "<MensagemRetorno>\n" +
                                         "<Codigo>E99</Codigo>\n" +
@@ -1785,7 +1773,6 @@ namespace plugins
                                     "</MensagemRetorno>\n" +
                                 "</ListaMensagemRetorno>\n" +
                             "</ConsultarNfseRpsResposta>";
-                sret = msgretorno;
             }
             return sret;
         }
