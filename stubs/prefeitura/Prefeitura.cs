@@ -187,7 +187,7 @@ namespace prefeitura
             XElement identificacao = pedido.Descendants(A + "IdentificacaoNfse").First();
             long numero = long.Parse(Texto(identificacao, "Numero"));
             string cnpj = Documento(identificacao);
-            Texto(pedido, "CodigoCancelamento");
+            Texto(pedido, "CodigoCancelamento"); // a request without a cancellation code is refused here
             Nota nota = notas.FirstOrDefault(n => n.Numero == numero && n.Cnpj == cnpj);
             if (nota == null)
                 return Mensagem("CancelarNfseResposta", "E78", "NFS-e não encontrada para o prestador.", "Confira o número da NFS-e.");
